@@ -1,7 +1,7 @@
 using System;
 using System.IO;
 using System.Xml;
-using MelvoVio.TrafficEdgeBusiness.Util;
+using MelvoVio.TrafficEdgeBusiness.Utility;
 using System.Collections;
 using System.Threading;
 using MelvoVio.TrafficEdgeBusiness.Data.Types;

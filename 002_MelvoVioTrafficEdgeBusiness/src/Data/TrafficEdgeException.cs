@@ -1,5 +1,5 @@
 using System;
-using MelvoVio.TrafficEdgeBusiness.Util;
+using MelvoVio.TrafficEdgeBusiness.Utility;
 
 namespace MelvoVio.TrafficEdgeBusiness.Data
 {

@@ -1,0 +1,28 @@
+using System;
+using System.Text;
+
+namespace MelvoVio.TrafficEdgeBusiness.Utility
+{
+	/// <summary>
+	/// MD5 hashing of text, through the framework's own MD5.
+	/// </summary>
+	public sealed class MD5
+	{
+		/// <summary>
+		/// Returns the MD5 of the UTF-8 bytes of text as 32 lower-case hex digits.
+		/// </summary>
+		public static string HashString(string text)
+		{
+			using (System.Security.Cryptography.MD5 md5 = System.Security.Cryptography.MD5.Create())
+			{
+				byte[] hash = md5.ComputeHash(Encoding.UTF8.GetBytes(text + ""));
+				StringBuilder hex = new StringBuilder(hash.Length * 2);
+				foreach (byte b in hash)
+				{
+					hex.Append(b.ToString("x2"));
+				}
+				return hex.ToString();
+			}
+		}
+	}
+}
