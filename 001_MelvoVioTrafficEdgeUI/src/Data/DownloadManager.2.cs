@@ -6,7 +6,7 @@ namespace MelvoVio.TrafficEdge.UI.Data
 		Aborted,
 		Connecting,
 		Connected,
-		Downloading,
+		Receiving,
 		Finished,
 		Error
 	}

@@ -362,7 +362,7 @@ namespace MelvoVio.TrafficEdge.UI.Data
 			try
 			{
 				// Determine the file path.
-				string absolutePath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase) 
+				string absolutePath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) 
 					+ @"\Cam.img";
 
 				// Convert to file stream.
@@ -404,7 +404,7 @@ namespace MelvoVio.TrafficEdge.UI.Data
 				try
 				{
 					// Determine the file path.
-					string absolutePath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase) 
+					string absolutePath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) 
 						+ @"\Cam.img";
 
 					// Make sure the file exists.

@@ -855,7 +855,7 @@ namespace MelvoVio.TrafficEdge.UI.Forms
 						SubscriptionList.Singleton.ActiveSubscriptions = this.activeSubscriptions;
 
 						// State is saved in the folder that holds the running assembly.
-						ApplicationState config = new ApplicationState(Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase));
+						ApplicationState config = new ApplicationState(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location));
 
 						config.SaveState();
 
