@@ -486,6 +486,8 @@ namespace MelvoVio.TrafficEdgeBusiness.Data
                     // strings.
                     configList.Add(candidateNode.Attributes["key"].Value, candidateNode.Attributes["value"].Value); 
                 }
+                // The setter ignores a missing or empty webServiceURL, keeping the built-in address.
+                WebServiceURL = Convert.ToString(configList["webServiceURL"]);
 
                 #endregion Initialize configuration variables
             }
