@@ -125,7 +125,7 @@ namespace MelvoVio.TrafficEdge.UI.Data
 
 				// Abort may run on another thread between the two locks; then null is returned and
 				// no callback is queued.
-				return req.BeginGetResponse(new AsyncCallback(CallBack_GetResponse), null);
+				return req.BeginGetResponse(new AsyncCallback(CallBack_GetResponse), req);
 			}
 		}
 		/// <summary>
@@ -141,9 +141,10 @@ namespace MelvoVio.TrafficEdge.UI.Data
 			{
 				lock (this.sharedLock)
 				{
-					// A null req means Abort has already run, so every callback stops here without
-					// touching res or the streams.
-					if (this.req == null)
+					// Each callback carries its request. Once Abort has run (req is null) or a new request
+					// has replaced it, the old request's callbacks stop here without touching res or the
+					// streams.
+					if (this.req != result.AsyncState)
 						return;
 
 					this.res = (HttpWebResponse)this.req.EndGetResponse(result);
@@ -203,16 +204,15 @@ namespace MelvoVio.TrafficEdge.UI.Data
 			// Finally we read contents asynchronously.
 			lock (this.sharedLock)
 			{
-				if (this.req == null)
+				if (this.req != result.AsyncState)
 					return;
 
 				// If we can get the content length, it is best to initialize
 				// the memory stream to omit any unnessesary reallocation and copying.
 				this.memoryStream = (contentLength > 0) ? new MemoryStream(contentLength) : new MemoryStream();
 				this.buffer = new Byte[(int)bufferLength];
-				this.res.GetResponseStream().BeginRead(buffer, 0, (int)bytesReadMax,
-					new AsyncCallback(this.CallBack_ResponseStreamBeginRead), null);
 			}
+			this.BeginRead(result.AsyncState);
 		}
 		/// <summary>
 		/// Response Stream Read Implementation.</summary>
@@ -229,7 +229,7 @@ namespace MelvoVio.TrafficEdge.UI.Data
 			{
 				lock (this.sharedLock)
 				{
-					if (this.req == null)
+					if (this.req != result.AsyncState)
 						return;
 
 					// Read the result.
@@ -281,7 +281,7 @@ namespace MelvoVio.TrafficEdge.UI.Data
 
 			lock (this.sharedLock)
 			{
-                if (this.req == null)
+                if (this.req != result.AsyncState)
                     return;
 
 				// Continue read if stream is incomplete.
@@ -303,10 +303,35 @@ namespace MelvoVio.TrafficEdge.UI.Data
 
 				// Write data read to memory stream.
 				this.memoryStream.Write(buffer, 0, (int)bytesRead);
+			}
 
-				// Begin read the next piece asynchronously
-				this.res.GetResponseStream().BeginRead(buffer, 0, (int)bytesReadMax, 
-					new AsyncCallback(this.CallBack_ResponseStreamBeginRead), null);
+			// Begin read the next piece asynchronously
+			this.BeginRead(result.AsyncState);
+		}
+		/// <summary>
+		/// Begins the next read of the request's response.</summary>
+		/// <remarks>
+		/// The read is begun outside the lock: one that completes at once runs its callback on this
+		/// thread, and the listeners it notifies may wait on a thread that waits for the lock.</remarks>
+		private void BeginRead(object request)
+		{
+			Stream stream;
+			byte[] readBuffer;
+			lock (this.sharedLock)
+			{
+				if (this.req != request)
+					return;
+				stream = this.res.GetResponseStream();
+				readBuffer = this.buffer;
+			}
+			try
+			{
+				stream.BeginRead(readBuffer, 0, (int)bytesReadMax,
+					new AsyncCallback(this.CallBack_ResponseStreamBeginRead), request);
+			}
+			catch (ObjectDisposedException)
+			{
+				// Aborted in the meantime.
 			}
 		}
 		/// <summary>
