@@ -286,7 +286,7 @@ namespace MelvoVio.TrafficEdge.UI.Forms
 				case DownloadState.Finished:
 				{
 					autoRefresher.IsInProgress = false;
-					popupNote.Hide();
+					EndProgress();
 
 					MemoryStream memoryStream = DownloadManager.GetFileContents;
 
@@ -316,11 +316,27 @@ namespace MelvoVio.TrafficEdge.UI.Forms
 				case DownloadState.Error:
 				{
 					autoRefresher.IsInProgress = false;
-					popupNote.Hide();
+					EndProgress();
 
 					ShowError(ErrorCode.ImageDownloadError);
 					break;
 				}
+			}
+		}
+
+		/// <summary>
+		/// Once a download ends, the note shows the trial's status while the user is not
+		/// registered, and is hidden otherwise.
+		/// </summary>
+		private void EndProgress()
+		{
+			if (AvailableImages.Singleton.IsUserRegistered)
+			{
+				popupNote.Hide();
+			}
+			else
+			{
+				ShowTrialStatus();
 			}
 		}
 
@@ -545,6 +561,8 @@ namespace MelvoVio.TrafficEdge.UI.Forms
 		{
 			autoRefresher.Stop();
 			TrialExpireMonitor.Instance.Stop();
+			downloadManager.Abort();
+			serviceManager.Abort();
 
 			popupNote.ResetProgressBarText();
 			popupNote.Show(Config.ApplicationName, "Saving Application State", false);
