@@ -23,6 +23,9 @@ namespace MelvoVio.TrafficEdge.UI.Forms
 		private const int MinZoom = -3;
 		private const int MaxZoom = 12;
 
+		private static readonly AutoRefreshIntervals[] refreshIntervals = { AutoRefreshIntervals.Off,
+			AutoRefreshIntervals.Five, AutoRefreshIntervals.Ten, AutoRefreshIntervals.Twenty, AutoRefreshIntervals.Thirty };
+
 		private ApplicationState applicationState;
 		private bool returnedFromAbout = false;
 		private bool returnedFromChooser = false;
@@ -99,8 +102,7 @@ namespace MelvoVio.TrafficEdge.UI.Forms
 			menuItemChooser.Click += new EventHandler(MenuItemChooser_Click);
 
 			menuItemAutoRefresh.Text = "Auto Refresh";
-			foreach (AutoRefreshIntervals interval in new AutoRefreshIntervals[] { AutoRefreshIntervals.Off,
-				AutoRefreshIntervals.Five, AutoRefreshIntervals.Ten, AutoRefreshIntervals.Twenty, AutoRefreshIntervals.Thirty })
+			foreach (AutoRefreshIntervals interval in refreshIntervals)
 			{
 				MenuItem menuItemInterval = new MenuItem();
 				menuItemInterval.Text = interval == AutoRefreshIntervals.Off ? "Off" : ((int)interval / 60000) + " minutes";
@@ -189,7 +191,7 @@ namespace MelvoVio.TrafficEdge.UI.Forms
 		{
 			BuildMyCameras();
 
-			if (currentImageItem == null || imageMenuManager.FindImage(currentImageItem.MenuImage.ImageName, menuItemMyCameras) == null)
+			if (currentImageItem == null)
 			{
 				ShowStartupImage();
 			}
@@ -201,6 +203,12 @@ namespace MelvoVio.TrafficEdge.UI.Forms
 		{
 			menuItemMyCameras.MenuItems.Clear();
 			imageMenuManager.BuildMenu(AvailableImages.Singleton.Available, menuItemMyCameras, new EventHandler(MenuItemImage_Click));
+
+			// The camera shown stays, with its link as the new list gives it, while the list holds it.
+			if (currentImageItem != null)
+			{
+				currentImageItem = imageMenuManager.FindImage(currentImageItem.MenuImage.ImageName, menuItemMyCameras);
+			}
 		}
 
 		/// <summary>
@@ -209,15 +217,8 @@ namespace MelvoVio.TrafficEdge.UI.Forms
 		/// </summary>
 		private void ShowStartupImage()
 		{
-			ImageMenuItem item = null;
-
-			foreach (MenuItem group in menuItemMyCameras.MenuItems)
-			{
-				if (group is GroupMenuItem && group.Text.Equals(SubscriptionList.Singleton.StartupImageGroupName))
-				{
-					item = imageMenuManager.FindImage(SubscriptionList.Singleton.StartupImageName, (GroupMenuItem)group);
-				}
-			}
+			ImageMenuItem item = imageMenuManager.FindImage(SubscriptionList.Singleton.StartupImageName,
+				FindGroup(menuItemMyCameras, SubscriptionList.Singleton.StartupImageGroupName));
 
 			if (item == null)
 			{
@@ -233,6 +234,22 @@ namespace MelvoVio.TrafficEdge.UI.Forms
 			{
 				ShowImage(item);
 			}
+		}
+
+		private static GroupMenuItem FindGroup(MenuItem menu, string name)
+		{
+			foreach (MenuItem item in menu.MenuItems)
+			{
+				if (item is GroupMenuItem)
+				{
+					GroupMenuItem group = item.Text.Equals(name) ? (GroupMenuItem)item : FindGroup(item, name);
+					if (group != null)
+					{
+						return group;
+					}
+				}
+			}
+			return null;
 		}
 
 		private void ShowImage(ImageMenuItem item)
@@ -289,28 +306,35 @@ namespace MelvoVio.TrafficEdge.UI.Forms
 					EndProgress();
 
 					MemoryStream memoryStream = DownloadManager.GetFileContents;
+					Image image = null;
 
 					try
 					{
-						if (memoryStream == null)
+						if (memoryStream != null)
 						{
-							throw new ArgumentException();
+							memoryStream.Seek(0, SeekOrigin.Begin);
+							image = new Bitmap(memoryStream);
 						}
-
-						memoryStream.Seek(0, SeekOrigin.Begin);
-						Image oldImage = pictureBox.Image;
-						pictureBox.Image = new Bitmap(memoryStream);
-						if (oldImage != null)
-						{
-							oldImage.Dispose();
-						}
-						SubscriptionList.Singleton.StartupImageTimestamp = DateTime.Now;
-						ZoomImage(Config.ZoomBarValue);
 					}
 					catch (ArgumentException)
 					{
-						ShowError(ErrorCode.ImageDownloadError);
+						// Not a picture.
 					}
+
+					if (image == null)
+					{
+						ShowError(ErrorCode.ImageDownloadError);
+						break;
+					}
+
+					Image oldImage = pictureBox.Image;
+					pictureBox.Image = image;
+					if (oldImage != null)
+					{
+						oldImage.Dispose();
+					}
+					SubscriptionList.Singleton.StartupImageTimestamp = DateTime.Now;
+					ZoomImage(Config.ZoomBarValue);
 					break;
 				}
 				case DownloadState.Error:
@@ -442,8 +466,7 @@ namespace MelvoVio.TrafficEdge.UI.Forms
 				menuItemInterval.Checked = (menuItemInterval == sender);
 			}
 
-			string text = ((MenuItem)sender).Text;
-			Config.AutoRefreshInterval = text.Equals("Off") ? (int)AutoRefreshIntervals.Off : int.Parse(text.Split(' ')[0]) * 60000;
+			Config.AutoRefreshInterval = (int)refreshIntervals[((MenuItem)sender).Index];
 			autoRefresher.AutoRefreshInterval = Config.AutoRefreshInterval;
 
 			if (autoRefresher.AutoRefreshInterval > 0)
