@@ -54,6 +54,27 @@ namespace TrafficEdge.Tests
 		}
 
 		[Fact]
+		public void OnceTheTrialHasEndedTheServiceSendsNoCameras()
+		{
+			int port = StandIn.FreePort();
+			TrafficServices.Server server = new TrafficServices.Server(port, 0);
+			try
+			{
+				Config.WebServiceURL = "http://127.0.0.1:" + port + "/services/trafficservices.asmx";
+				object[] cameras = Call(CallType.RefreshImages,
+					SubscriptionList.Singleton.ActiveSubscriptionXML(new ArrayList(new string[] { "Portland" })).OuterXml);
+				AvailableImages.Singleton.LoadFromXML((string)cameras[1]);
+				Assert.Empty(AvailableImages.Singleton.Available.FindAllImages());
+				Assert.False(AvailableImages.Singleton.IsUserRegistered);
+				Assert.True(AvailableImages.Singleton.TrialExpiration <= DateTime.Now);
+			}
+			finally
+			{
+				server.Stop();
+			}
+		}
+
+		[Fact]
 		public void CallToAnAddressWhereNothingListensEndsInError()
 		{
 			Config.WebServiceURL = "http://127.0.0.1:" + StandIn.FreePort() + "/services/trafficservices.asmx";
