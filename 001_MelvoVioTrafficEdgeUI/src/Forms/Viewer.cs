@@ -30,7 +30,6 @@ namespace MelvoVio.TrafficEdge.UI.Forms
 		private bool returnedFromAbout = false;
 		private bool returnedFromChooser = false;
 
-		private MenuItem menuItemRefresh;
 		private GroupMenuItem menuItemMyCameras;
 		private MenuItem menuItemAutoRefresh;
 		private Panel panelImage;
@@ -79,13 +78,13 @@ namespace MelvoVio.TrafficEdge.UI.Forms
 		private void InitializeComponent()
 		{
 			MainMenu menu = new MainMenu();
+			MenuItem menuItemRefresh = new MenuItem();
 			MenuItem menuItemMenu = new MenuItem();
 			MenuItem menuItemUpdate = new MenuItem();
 			MenuItem menuItemChooser = new MenuItem();
 			MenuItem menuItemHelp = new MenuItem();
 			MenuItem menuItemExit = new MenuItem();
 
-			menuItemRefresh = new MenuItem();
 			menuItemMyCameras = new GroupMenuItem();
 			menuItemAutoRefresh = new MenuItem();
 

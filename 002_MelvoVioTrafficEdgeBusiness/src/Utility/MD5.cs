@@ -16,12 +16,7 @@ namespace MelvoVio.TrafficEdgeBusiness.Utility
 			using (System.Security.Cryptography.MD5 md5 = System.Security.Cryptography.MD5.Create())
 			{
 				byte[] hash = md5.ComputeHash(Encoding.UTF8.GetBytes(text + ""));
-				StringBuilder hex = new StringBuilder(hash.Length * 2);
-				foreach (byte b in hash)
-				{
-					hex.Append(b.ToString("x2"));
-				}
-				return hex.ToString();
+				return BitConverter.ToString(hash).Replace("-", "").ToLower();
 			}
 		}
 	}

@@ -46,12 +46,7 @@ namespace MelvoVio.TrafficEdgeBusiness.Utility
 				{
 					throw new TrafficEdgeException(ErrorCode.Win32Error);
 				}
-				StringBuilder hex = new StringBuilder(length * 2);
-				for (int i = 0; i < length; i++)
-				{
-					hex.Append(deviceID[i].ToString("x2"));
-				}
-				return hex.ToString();
+				return BitConverter.ToString(deviceID, 0, length).Replace("-", "").ToLower();
 			}
 		}
 	}
