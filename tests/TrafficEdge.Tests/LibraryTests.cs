@@ -14,7 +14,7 @@ namespace TrafficEdge.Tests
 	{
 		const string Images = "<images lastUpdated=\"2008-03-21T10:00:00\" schemaVersion=\"1.0\">"
 			+ "<group name=\"Seattle\"><group name=\"I-5\"><image name=\"I-5 at Mercer St\">http://127.0.0.1/camera/1</image></group>"
-			+ "<image name=\"SR 99\">http://127.0.0.1/camera/2</image></group>"
+			+ "<image name=\"SR 99\">http://127.0.0.1/camera/2?size=s&amp;at=1</image></group><image name=\"Ferry\">http://127.0.0.1/camera/3</image>"
 			+ "<userStatus><registered>false</registered><expiresOn>2030-01-13T00:00:00</expiresOn></userStatus></images>";
 
 		static string TempFile()
@@ -65,9 +65,9 @@ namespace TrafficEdge.Tests
 			images.LoadState();
 
 			ArrayList all = images.Available.FindAllImages();
-			Assert.Equal(new string[] { "I-5 at Mercer St", "SR 99" },
-				new string[] { ((ImageInstance)all[0]).ImageName, ((ImageInstance)all[1]).ImageName });
-			Assert.Equal("http://127.0.0.1/camera/2", ((ImageInstance)all[1]).ImageURL);
+			Assert.Equal(new string[] { "I-5 at Mercer St", "SR 99", "Ferry" },
+				new string[] { ((ImageInstance)all[0]).ImageName, ((ImageInstance)all[1]).ImageName, ((ImageInstance)all[2]).ImageName });
+			Assert.Equal("http://127.0.0.1/camera/2?size=s&at=1", ((ImageInstance)all[1]).ImageURL);
 			Assert.False(images.IsUserRegistered);
 			Assert.Equal(new DateTime(2030, 1, 13), images.TrialExpiration);
 
@@ -77,6 +77,41 @@ namespace TrafficEdge.Tests
 			images.LoadState();
 			Assert.False(images.IsUserRegistered);
 			Assert.Equal(DateTime.MinValue, images.TrialExpiration);
+		}
+
+		[Fact]
+		public void BackgroundLoadsAndSavesHaveEndedWhenTheirEndReturns()
+		{
+			string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+			Directory.CreateDirectory(folder);
+			File.WriteAllText(Path.Combine(folder, "config.xml"), "<configuration><appSettings /></configuration>");
+			SubscriptionList list = SubscriptionList.Singleton;
+			list.StartupImageName = "SR 16";
+			ApplicationState state = new ApplicationState(folder);
+			state.BeginSaveState();
+			state.EndSaveState();
+			string saved = File.ReadAllText(list.SubscriptionListFilePath);
+			Assert.Contains("startup=\"SR 16\"", saved);
+			Assert.Contains("<userStatus>", File.ReadAllText(AvailableImages.Singleton.AvailableImagesFilePath));
+
+			// A file that can't be read: End throws what the load threw, and a later load runs.
+			File.WriteAllText(list.SubscriptionListFilePath, "<subscriptions>");
+			list.BeginLoadState();
+			Assert.Throws<System.Xml.XmlException>(delegate { list.EndLoadState(); });
+			File.WriteAllText(list.SubscriptionListFilePath, saved);
+			list.StartupImageName = "";
+			list.BeginLoadState();
+			list.EndLoadState();
+			Assert.Equal("SR 16", list.StartupImageName);
+
+			File.WriteAllText(AvailableImages.Singleton.AvailableImagesFilePath, "<images>");
+			AvailableImages.Singleton.BeginLoadState();
+			Assert.Throws<System.Xml.XmlException>(delegate { AvailableImages.Singleton.EndLoadState(); });
+			File.WriteAllText(Path.Combine(folder, "config.xml"), "<configuration>");
+			state.BeginLoadState();
+			Assert.Throws<ArgumentException>(delegate { state.EndLoadState(); });
+			Config.Singleton.BeginLoadState();
+			Assert.Throws<ArgumentException>(delegate { Config.Singleton.EndLoadState(); });
 		}
 
 		[Fact]
@@ -149,7 +184,7 @@ namespace TrafficEdge.Tests
 			Assert.Equal("TrafficEdge server is unavailable. Could not refresh the city list.", TrafficEdgeException.GetErrorString(ErrorCode.TE0004));
 			Assert.Equal(TrafficEdgeException.GetErrorString(ErrorCode.CityListDownloadAborted), TrafficEdgeException.GetErrorString(ErrorCode.TE0005));
 			Assert.Equal(TrafficEdgeException.GetErrorString(ErrorCode.CameraLinkRefreshError), TrafficEdgeException.GetErrorString(ErrorCode.TE0006));
-			Assert.Equal("An unexpected error occured. Operation could not be performed.", new TrafficEdgeException("ignored").Message);
+			Assert.Equal("The device ID could not be read.", new TrafficEdgeException("The device ID could not be read.").Message);
 		}
 
 		[Fact]

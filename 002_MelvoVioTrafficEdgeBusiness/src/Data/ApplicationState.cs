@@ -10,6 +10,9 @@ namespace MelvoVio.TrafficEdgeBusiness.Data
 
         private ManualResetEvent onLoadEvent;
         private ManualResetEvent onSaveEvent;
+        // What the last load or save threw, rethrown by EndLoadState or EndSaveState.
+        private System.Exception loadException;
+        private System.Exception saveException;
 
         public ApplicationState(string applicationPath)
         {
@@ -19,31 +22,42 @@ namespace MelvoVio.TrafficEdgeBusiness.Data
         public void BeginLoadState()
         {
             // onLoadEvent is non-null only while a load runs, so EndLoadState waits only for a
-            // load in progress.
+            // load in progress. It is made before the thread starts, so an EndLoadState called
+            // at once waits too. A load started while another runs does nothing.
+            if (null != onLoadEvent)
+                return;
+            onLoadEvent = new ManualResetEvent(false);
+            loadException = null;
             new Thread(new ThreadStart(this.LoadStateThreadStart)).Start();
         }
 
         private void LoadStateThreadStart()
         {
-            // A load started while another runs does nothing.
-            if (null == onLoadEvent)
+            try
             {
-                onLoadEvent = new ManualResetEvent(false);
-
                 LoadState();
-
-                onLoadEvent.Set();
-
-                onLoadEvent.Close();
-                onLoadEvent = null;
             }
+            catch (System.Exception e)
+            {
+                loadException = e;
+            }
+
+            onLoadEvent.Set();
+
+            onLoadEvent.Close();
+            onLoadEvent = null;
         }
         public void EndLoadState()
         {
-            if (null != onLoadEvent)
+            // The thread may close and clear the event at any time; a closed event has been set.
+            ManualResetEvent loadEvent = onLoadEvent;
+            if (null != loadEvent)
             {
-                onLoadEvent.WaitOne();
+                try { loadEvent.WaitOne(); }
+                catch (System.ObjectDisposedException) { }
             }
+            if (null != loadException)
+                throw loadException;
         }
 
         public void LoadState()
@@ -62,11 +76,6 @@ namespace MelvoVio.TrafficEdgeBusiness.Data
 
         public void BeginSaveState()
         {
-            new Thread(new ThreadStart(this.SaveStateThreadStart)).Start();
-        }
-
-        private void SaveStateThreadStart()
-        {
             // Overlapping saves are dropped rather than queued.
             if (null != onSaveEvent)
             {
@@ -74,9 +83,22 @@ namespace MelvoVio.TrafficEdgeBusiness.Data
                 return;
             }
 
+            // Made before the thread starts, so an EndSaveState called at once waits for it.
             onSaveEvent = new ManualResetEvent(false);
+            saveException = null;
+            new Thread(new ThreadStart(this.SaveStateThreadStart)).Start();
+        }
 
-            SaveState();
+        private void SaveStateThreadStart()
+        {
+            try
+            {
+                SaveState();
+            }
+            catch (System.Exception e)
+            {
+                saveException = e;
+            }
 
             onSaveEvent.Set();
 
@@ -85,10 +107,14 @@ namespace MelvoVio.TrafficEdgeBusiness.Data
         }
         public void EndSaveState()
         {
-            if (null != onSaveEvent)
+            ManualResetEvent saveEvent = onSaveEvent;
+            if (null != saveEvent)
             {
-                onSaveEvent.WaitOne();
+                try { saveEvent.WaitOne(); }
+                catch (System.ObjectDisposedException) { }
             }
+            if (null != saveException)
+                throw saveException;
         }
 
         /// <summary>

@@ -22,6 +22,9 @@ namespace MelvoVio.TrafficEdgeBusiness.Data
 
         private ManualResetEvent onLoadEvent;
         private ManualResetEvent onSaveEvent;
+        // What the last background load or save threw, rethrown by EndLoadState or EndSaveState.
+        private Exception loadException;
+        private Exception saveException;
 
         private bool isUserRegistered = true;
         private bool isSchemaVersionPresent = true;
@@ -82,15 +85,26 @@ namespace MelvoVio.TrafficEdgeBusiness.Data
 
         public void BeginLoadState()
         {
+            if (onLoadEvent != null)
+                return;
+
+            // Made before the thread starts, so an EndLoadState called at once waits for it.
+            onLoadEvent = new ManualResetEvent(false);
+            loadException = null;
             new Thread(new ThreadStart(LoadStateThreadStart)).Start();
         }
 
         public void EndLoadState()
         {
-            if (onLoadEvent != null)
+            // The thread may close and clear the event meanwhile; a closed event has been set.
+            ManualResetEvent loadEvent = onLoadEvent;
+            if (loadEvent != null)
             {
-                onLoadEvent.WaitOne();
+                try { loadEvent.WaitOne(); }
+                catch (ObjectDisposedException) { }
             }
+            if (loadException != null)
+                throw loadException;
         }
 
         public void LoadState()
@@ -135,15 +149,25 @@ namespace MelvoVio.TrafficEdgeBusiness.Data
 
         public void BeginSaveState()
         {
+            if (onSaveEvent != null)
+                return;
+
+            // Made before the thread starts, so an EndSaveState called at once waits for it.
+            onSaveEvent = new ManualResetEvent(false);
+            saveException = null;
             new Thread(new ThreadStart(SaveStateThreadStart)).Start();
         }
 
         public void EndSaveState()
         {
-            if (onSaveEvent != null)
+            ManualResetEvent saveEvent = onSaveEvent;
+            if (saveEvent != null)
             {
-                onSaveEvent.WaitOne();
+                try { saveEvent.WaitOne(); }
+                catch (ObjectDisposedException) { }
             }
+            if (saveException != null)
+                throw saveException;
         }
 
         public void SaveToFile()
@@ -161,6 +185,14 @@ namespace MelvoVio.TrafficEdgeBusiness.Data
                 if (dirInstance is ImageGroup)
                 {
                     root.AppendChild(this.ElementFromImageGroup((ImageGroup)dirInstance, xmlDoc));
+                }
+                else if (dirInstance is ImageInstance)
+                {
+                    // An image straight under the root is written back there, where it was read.
+                    XmlElement param = xmlDoc.CreateElement("image");
+                    param.SetAttribute("name", ((ImageInstance)dirInstance).ImageName);
+                    param.AppendChild(xmlDoc.CreateTextNode(((ImageInstance)dirInstance).ImageURL));
+                    root.AppendChild(param);
                 }
             }
 
@@ -188,12 +220,14 @@ namespace MelvoVio.TrafficEdgeBusiness.Data
 
         private void LoadStateThreadStart()
         {
-            if (onLoadEvent != null)
-                return;
-
-            onLoadEvent = new ManualResetEvent(false);
-
-            LoadState();
+            try
+            {
+                LoadState();
+            }
+            catch (Exception e)
+            {
+                loadException = e;
+            }
 
             onLoadEvent.Set();
             onLoadEvent.Close();
@@ -266,7 +300,7 @@ namespace MelvoVio.TrafficEdgeBusiness.Data
                     {
                         ImageInstance anImage = new ImageInstance();
                         anImage.ImageName = aNode.Attributes["name"].Value;
-                        anImage.ImageURL = aNode.InnerXml;
+                        anImage.ImageURL = aNode.InnerText;
                         
 
                         group.Contents.Add(anImage);
@@ -281,12 +315,14 @@ namespace MelvoVio.TrafficEdgeBusiness.Data
 
         private void SaveStateThreadStart()
         {
-            if (onSaveEvent != null)
-                return;
-
-            onSaveEvent = new ManualResetEvent(false);
-
-            SaveToFile();
+            try
+            {
+                SaveToFile();
+            }
+            catch (Exception e)
+            {
+                saveException = e;
+            }
 
             onSaveEvent.Set();
             onSaveEvent.Close();

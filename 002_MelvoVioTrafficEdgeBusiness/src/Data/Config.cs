@@ -382,6 +382,11 @@ namespace MelvoVio.TrafficEdgeBusiness.Data
         private ManualResetEvent onSaveEvent;
 
         /// <summary>
+        /// What the last background load threw, rethrown by EndLoadState.
+        /// </summary>
+        private Exception loadException;
+
+        /// <summary>
         /// Private so instances come only from Singleton.
         /// </summary>
         private Config()
@@ -417,6 +422,16 @@ namespace MelvoVio.TrafficEdgeBusiness.Data
         {
             // Returns immediately; call EndLoadState before reading settings that come from the
             // file.
+            // A load already in progress makes this call a no-op.
+            if (onLoadEvent != null)
+            {
+                return;
+            }
+
+            // The event is made before the thread starts, so an EndLoadState called at once
+            // waits for it.
+            onLoadEvent = new ManualResetEvent(false);
+            loadException = null;
             Thread loadThread = new Thread(new ThreadStart(this.LoadStateThreadStart));
             loadThread.Start();
         }
@@ -426,15 +441,14 @@ namespace MelvoVio.TrafficEdgeBusiness.Data
         /// </summary>
         private void LoadStateThreadStart()
         {
-            // A load already in progress makes this call a no-op.
-            if (onLoadEvent != null)
+            try
             {
-                return;
+                LoadState();
             }
-
-            onLoadEvent = new ManualResetEvent(false);
-
-            LoadState();
+            catch (ArgumentException ex)
+            {
+                loadException = ex;
+            }
 
             // Set releases waiters in EndLoadState before the handle is closed and cleared;
             // afterwards EndLoadState returns at once.
@@ -444,13 +458,21 @@ namespace MelvoVio.TrafficEdgeBusiness.Data
         }
 
         /// <summary>
-        /// This method needs to be called before ANY variables are available for read.
+        /// This method needs to be called before ANY variables are available for read. It throws
+        /// what the load threw.
         /// </summary>
         public void EndLoadState()
         {
-            if (onLoadEvent != null)
+            // The thread may close and clear the event meanwhile; a closed event has been set.
+            ManualResetEvent loadEvent = onLoadEvent;
+            if (loadEvent != null)
             {
-                onLoadEvent.WaitOne();
+                try { loadEvent.WaitOne(); }
+                catch (ObjectDisposedException) { }
+            }
+            if (loadException != null)
+            {
+                throw loadException;
             }
         }
 
@@ -508,6 +530,14 @@ namespace MelvoVio.TrafficEdgeBusiness.Data
         public void BeginSaveState()
         {
             // Returns immediately; EndSaveState waits for the write to finish.
+            // A save already in progress makes this call a no-op.
+            if (onSaveEvent != null)
+            {
+                return;
+            }
+
+            // Made before the thread starts, so an EndSaveState called at once waits for it.
+            onSaveEvent = new ManualResetEvent(false);
             Thread saveThread = new Thread(new ThreadStart(this.SaveStateThreadStart));
             saveThread.Start();
         }
@@ -517,13 +547,6 @@ namespace MelvoVio.TrafficEdgeBusiness.Data
         /// </summary>
         private void SaveStateThreadStart()
         {
-            // A save already in progress makes this call a no-op.
-            if (onSaveEvent != null)
-            {
-                return;
-            }
-
-            onSaveEvent = new ManualResetEvent(false);
             SaveState();
             onSaveEvent.Set();
             onSaveEvent.Close();
@@ -535,9 +558,12 @@ namespace MelvoVio.TrafficEdgeBusiness.Data
         /// </summary>
         public void EndSaveState()
         {
-            if (onSaveEvent != null)
+            // The thread may close and clear the event meanwhile; a closed event has been set.
+            ManualResetEvent saveEvent = onSaveEvent;
+            if (saveEvent != null)
             {
-                onSaveEvent.WaitOne();
+                try { saveEvent.WaitOne(); }
+                catch (ObjectDisposedException) { }
             }
         }
 

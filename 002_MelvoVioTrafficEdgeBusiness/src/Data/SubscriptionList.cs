@@ -27,11 +27,16 @@ namespace MelvoVio.TrafficEdgeBusiness.Data
 		private ArrayList availableSubscriptions=new ArrayList();
 		private DateTime lastUpdated=DateTime.MinValue;
 		/// <summary>
-		/// This is non-null only while a background load runs. LoadStateThreadStart checks it to
+		/// This is non-null only while a background load runs. BeginLoadState checks it to
 		/// skip a second start, and EndLoadState checks it to decide whether to wait.
 		/// </summary>
 		private ManualResetEvent onLoadEvent;
 		private ManualResetEvent onSaveEvent;
+		/// <summary>
+		/// What the last background load or save threw, rethrown by EndLoadState or EndSaveState.
+		/// </summary>
+		private Exception loadException;
+		private Exception saveException;
 
 		/// <summary>
 		/// The most recent DateTime for all subscriptions
@@ -142,35 +147,52 @@ namespace MelvoVio.TrafficEdgeBusiness.Data
 		/// </summary>
 		public void BeginLoadState()
 		{
-			// Create the thread that will be used to load state asynchronously..
-			new Thread(new ThreadStart(LoadStateThreadStart)).Start();
-		}
-
-		/// <summary>
-		/// Blocks until the running load signals its event. It returns at once when no load event
-		/// exists.
-		/// </summary>
-		public void EndLoadState()
-		{
-			if (this.onLoadEvent != null)
-			{
-				this.onLoadEvent.WaitOne();
-			}
-		}
-
-		private void LoadStateThreadStart()
-		{
 			if (this.onLoadEvent != null)
 			{
 				// It's already being done..
 				return;
 			}
 
+			// The event is made before the thread starts, so an EndLoadState called at once
+			// waits for it.
+			this.onLoadEvent = new ManualResetEvent(false);
+			this.loadException = null;
+			// Create the thread that will be used to load state asynchronously..
+			new Thread(new ThreadStart(LoadStateThreadStart)).Start();
+		}
+
+		/// <summary>
+		/// Blocks until the running load signals its event, then throws what the load threw. It
+		/// does not wait when no load event exists.
+		/// </summary>
+		public void EndLoadState()
+		{
+			// The thread may close and clear the event meanwhile; a closed event has been set.
+			ManualResetEvent loadEvent = this.onLoadEvent;
+			if (loadEvent != null)
+			{
+				try { loadEvent.WaitOne(); }
+				catch (ObjectDisposedException) { }
+			}
+			if (this.loadException != null)
+			{
+				throw this.loadException;
+			}
+		}
+
+		private void LoadStateThreadStart()
+		{
 			// The event is signalled before it is closed and set to null, so callers already
 			// waiting in EndLoadState are released.
-			this.onLoadEvent = new ManualResetEvent(false);
 			// Actually load the state:
-			this.LoadState();
+			try
+			{
+				this.LoadState();
+			}
+			catch (Exception e)
+			{
+				this.loadException = e;
+			}
 			// Let everyone know it's done:
 			this.onLoadEvent.Set();
 			// Close and dispose of it...
@@ -376,30 +398,48 @@ namespace MelvoVio.TrafficEdgeBusiness.Data
 		/// </summary>
 		public void BeginSaveState()
 		{
-			// Create the thread that will be used to save state asynchronously..
-			new Thread(new ThreadStart(SaveStateThreadStart)).Start();
-		}
-
-		public void EndSaveState()
-		{
-			if (this.onSaveEvent != null)
-			{
-				this.onSaveEvent.WaitOne();
-			}
-		}
-
-		private void SaveStateThreadStart()
-		{
 			if (this.onSaveEvent != null)
 			{
 				// It's already being done..
 				return;
 			}
 
-			// Else..
+			// Else.. the event is made before the thread starts, so an EndSaveState called at
+			// once waits for it.
 			this.onSaveEvent = new ManualResetEvent(false);
+			this.saveException = null;
+			// Create the thread that will be used to save state asynchronously..
+			new Thread(new ThreadStart(SaveStateThreadStart)).Start();
+		}
+
+		/// <summary>
+		/// Waits for the running save, then throws what the save threw.
+		/// </summary>
+		public void EndSaveState()
+		{
+			ManualResetEvent saveEvent = this.onSaveEvent;
+			if (saveEvent != null)
+			{
+				try { saveEvent.WaitOne(); }
+				catch (ObjectDisposedException) { }
+			}
+			if (this.saveException != null)
+			{
+				throw this.saveException;
+			}
+		}
+
+		private void SaveStateThreadStart()
+		{
 			// Actually save the state:
-			this.SaveToFile(this.SubscriptionListFilePath);
+			try
+			{
+				this.SaveToFile(this.SubscriptionListFilePath);
+			}
+			catch (Exception e)
+			{
+				this.saveException = e;
+			}
 			// Let everyone know it's done:
 			this.onSaveEvent.Set();
 			// Close and dispose of it...

@@ -14,15 +14,20 @@ namespace MelvoVio.TrafficEdgeBusiness.Data
 		private ErrorCode errorCode;
 
 		/// <summary>
+		/// Set by the string constructors, whose text Message then returns.
+		/// </summary>
+		private bool hasDescription;
+
+		/// <summary>
 		/// getter to return the message
 		/// </summary>
 		public override string Message
 		{
-			// The text given to the string constructors is never returned here. Message always
-			// maps errorCode through GetErrorString.
+			// The text given to a string constructor is returned as it is; otherwise errorCode is
+			// mapped through GetErrorString.
 			get
 			{
-				return GetErrorString(errorCode);
+				return hasDescription ? base.Message : GetErrorString(errorCode);
 			}
 		}
 
@@ -40,6 +45,7 @@ namespace MelvoVio.TrafficEdgeBusiness.Data
 		/// <param name="error">a string description of the error</param>
 		public TrafficEdgeException(string error) : base(error)
 		{
+			this.hasDescription = true;
 		}
 
 		/// <summary>
@@ -49,6 +55,7 @@ namespace MelvoVio.TrafficEdgeBusiness.Data
 		/// <param name="exception">inner exception thrown from another object</param>
 		public TrafficEdgeException(string error, Exception exception) : base(error, exception)
 		{
+			this.hasDescription = true;
 		}
 
 		/// <summary>
@@ -101,8 +108,7 @@ namespace MelvoVio.TrafficEdgeBusiness.Data
 					return Config.ApplicationName + " Error retrieving deviceID. Win32 Error .";
 			}
 
-			// Shared fallback for UnknownError, unlisted codes, and exceptions built with a string
-			// constructor.
+			// Shared fallback for UnknownError and unlisted codes.
 			return "An unexpected error occured. Operation could not be performed.";
 		}
 	}

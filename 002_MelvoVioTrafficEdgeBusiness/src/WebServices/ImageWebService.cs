@@ -84,6 +84,21 @@ namespace MelvoVio.TrafficEdgeBusiness.WebServices
             return response;
         }
 
+        /// <summary>
+        /// The asynchronous calls get their response through this overload, which raises
+        /// ResponseAvailable the same way.
+        /// </summary>
+        override protected System.Net.WebResponse GetWebResponse(System.Net.WebRequest request, System.IAsyncResult result)
+        {
+            System.Net.WebResponse response = base.GetWebResponse(request, result);
+            System.EventHandler h2 = this.h;
+            if ((object)(h2) != null)
+            {
+                h2(state, null);
+            }
+            return response;
+        }
+
         /// <remarks/>
         [System.Web.Services.Protocols.SoapDocumentMethodAttribute("http://tempuri.org/RefreshSubscriptions", RequestNamespace="http://tempuri.org/", ResponseNamespace="http://tempuri.org/", Use=System.Web.Services.Description.SoapBindingUse.Literal, ParameterStyle=System.Web.Services.Protocols.SoapParameterStyle.Wrapped)]
         public string RefreshSubscriptions(string userHash, string application) 
