@@ -11,14 +11,26 @@ namespace TrafficEdge.Tests
 	public class ServiceTests
 	{
 		/// <summary>
+		/// The states the last call went through.
+		/// </summary>
+		static ArrayList states;
+
+		/// <summary>
 		/// Makes a call through ServiceManager and returns its last state and that state's args.
 		/// </summary>
 		static object[] Call(CallType callType, params object[] parameters)
 		{
+			return Call(new ServiceManager(), callType, parameters);
+		}
+
+		static object[] Call(ServiceManager manager, CallType callType, params object[] parameters)
+		{
 			object[] end = null;
 			ManualResetEvent done = new ManualResetEvent(false);
-			new ServiceManager().BeginInvoke(callType, delegate(CallState state, object args)
+			states = ArrayList.Synchronized(new ArrayList());
+			manager.BeginInvoke(callType, delegate(CallState state, object args)
 			{
+				states.Add(state);
 				if (state == CallState.Finished || state == CallState.Error)
 				{
 					end = new object[] { state, args };
@@ -35,7 +47,7 @@ namespace TrafficEdge.Tests
 			Config.WebServiceURL = StandIn.Start();
 
 			object[] cities = Call(CallType.RefreshSubscriptions);
-			Assert.Equal(CallState.Finished, cities[0]);
+			Assert.Equal(new object[] { CallState.Connecting, CallState.Connected, CallState.Finished }, states.ToArray());
 			SubscriptionList.Singleton.LoadFromXML((string)cities[1]);
 			Assert.True(SubscriptionList.Singleton.ContainsSubscription("Portland"));
 
@@ -49,8 +61,13 @@ namespace TrafficEdge.Tests
 			Assert.False(AvailableImages.Singleton.IsUserRegistered);
 			Assert.InRange(AvailableImages.Singleton.TrialExpiration, DateTime.Now.AddDays(29), DateTime.Now.AddDays(30));
 
-			object[] version = Call(CallType.CheckVersionDate);
+			// A call started while another is pending replaces it; the first's end is not reported.
+			ServiceManager manager = new ServiceManager();
+			ArrayList first = ArrayList.Synchronized(new ArrayList());
+			manager.BeginInvoke(CallType.RefreshSubscriptions, delegate(CallState state, object args) { first.Add(state); });
+			object[] version = Call(manager, CallType.CheckVersionDate);
 			Assert.Equal(new object[] { CallState.Finished, "20080321" }, version);
+			Assert.DoesNotContain(CallState.Error, first.ToArray());
 		}
 
 		[Fact]
@@ -80,6 +97,7 @@ namespace TrafficEdge.Tests
 			Config.WebServiceURL = "http://127.0.0.1:" + StandIn.FreePort() + "/services/trafficservices.asmx";
 			Assert.Equal(new object[] { CallState.Error, ErrorCode.RefreshSubscriptionsFailed }, Call(CallType.RefreshSubscriptions));
 			Assert.Equal(new object[] { CallState.Error, ErrorCode.CheckUserFailed }, Call(CallType.CheckUser, "x"));
+			Assert.Equal(new object[] { CallState.Error, ErrorCode.CameraLinkRefreshError }, Call(CallType.RefreshImages, "<activeSubscriptions />"));
 		}
 
 		static object[] Download(string url, DownloadManager manager)
@@ -115,6 +133,26 @@ namespace TrafficEdge.Tests
 			manager = new DownloadManager();
 			manager.BeginRequest(new Uri(camera + "x"));
 			Assert.Equal(DownloadState.Finished, Download(camera, manager)[0]);
+
+			// Disposed while the picture comes in, a manager stops and tells nothing more.
+			DownloadManager disposed = new DownloadManager();
+			ArrayList after = ArrayList.Synchronized(new ArrayList());
+			ManualResetEvent receiving = new ManualResetEvent(false);
+			disposed.DownloadStateChange += delegate(DownloadState state, object args)
+			{
+				if (receiving.WaitOne(0))
+					after.Add(state);
+				else if (state == DownloadState.Receiving)
+				{
+					disposed.Dispose();
+					receiving.Set();
+				}
+			};
+			disposed.BeginRequest(new Uri(camera));
+			Assert.True(receiving.WaitOne(30000));
+			Thread.Sleep(500);
+			Assert.Empty(after);
+			Assert.False(disposed.IsRunning);
 		}
 	}
 }

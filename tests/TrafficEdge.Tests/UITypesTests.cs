@@ -66,5 +66,40 @@ namespace TrafficEdge.Tests
 			StandIn.WaitUntil(delegate { return ticks >= stopped + 2; });
 			refresher.Stop();
 		}
+
+		[Fact]
+		public void AutoRefresherStoppedOrDisposedDuringATickTicksNoMore()
+		{
+			foreach (bool dispose in new bool[] { false, true })
+			{
+				int ticks = 0;
+				AutoRefresher refresher = new AutoRefresher();
+				refresher.Tick += delegate
+				{
+					Interlocked.Increment(ref ticks);
+					if (dispose)
+						refresher.Dispose();
+					else
+						refresher.Stop();
+				};
+				refresher.AutoRefreshInterval = 50;
+				refresher.Start();
+				StandIn.WaitUntil(delegate { return ticks > 0; });
+				Thread.Sleep(300);
+				Assert.Equal(1, ticks);
+				Assert.False(refresher.IsRunning);
+			}
+		}
+
+		[Fact]
+		public void PopupNoteLeavesItsFormInUseWhenDisposed()
+		{
+			Form form = new Form();
+			int controls = form.Controls.Count;
+			new PopupNote(form, "Done").Dispose();
+			Assert.False(form.IsDisposed);
+			Assert.Equal(controls, form.Controls.Count);
+			form.Dispose();
+		}
 	}
 }

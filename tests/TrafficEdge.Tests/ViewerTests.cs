@@ -19,6 +19,10 @@ namespace TrafficEdge.Tests
 	{
 		Thread thread;
 		Viewer viewer;
+		/// <summary>
+		/// The pictures seen, so that PictureId tells them apart; 0 is none.
+		/// </summary>
+		System.Collections.ArrayList pictures = new System.Collections.ArrayList(new object[] { null });
 
 		public static ProgramRun Start()
 		{
@@ -170,14 +174,19 @@ namespace TrafficEdge.Tests
 		{
 			StandIn.WaitUntil(delegate
 			{
-				return (bool)OnScreen(delegate { return Picture.Image != null && Picture.Image.GetHashCode() != previousPicture; });
+				return (bool)OnScreen(delegate { return Picture.Image != null && Picture.Image != pictures[previousPicture]; });
 			});
 			return (string)OnScreen(delegate { return viewer.Text + " " + Picture.Image.Width + "x" + Picture.Image.Height; });
 		}
 
 		public int PictureId()
 		{
-			return (int)OnScreen(delegate { return Picture.Image == null ? 0 : Picture.Image.GetHashCode(); });
+			return (int)OnScreen(delegate
+			{
+				if (!pictures.Contains(Picture.Image))
+					pictures.Add(Picture.Image);
+				return pictures.IndexOf(Picture.Image);
+			});
 		}
 
 		/// <summary>
@@ -197,6 +206,29 @@ namespace TrafficEdge.Tests
 		public Size ViewSize()
 		{
 			return (Size)OnScreen(delegate { return PicturePanel.ClientSize; });
+		}
+
+		/// <summary>
+		/// Opens Help and closes it with Done.
+		/// </summary>
+		public void OpenAndCloseHelp()
+		{
+			OnScreen(delegate
+			{
+				viewer.Menu.MenuItems[1].MenuItems[4].PerformClick();
+				Find(typeof(About)).Menu.MenuItems[0].PerformClick();
+				return null;
+			});
+			StandIn.WaitUntil(delegate { return (bool)OnScreen(delegate { return Find(typeof(About)) == null; }); });
+		}
+
+		/// <summary>
+		/// How many window message handlers ApplicationEx holds.
+		/// </summary>
+		public int MessageHandlers()
+		{
+			return ((System.Collections.ArrayList)typeof(MelvoVio.TrafficEdgeBusiness.UI.ApplicationEx)
+				.GetField("messageHandlers", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Count;
 		}
 
 		public bool Exit()
@@ -228,6 +260,11 @@ namespace TrafficEdge.Tests
 			Assert.Equal("Seattle/I-5/I-5 at Mercer St;Seattle/I-5/I-5 at NE 45th St;Seattle/SR 520/SR 520 at Montlake Blvd;",
 				run.MyCamerasText());
 			Assert.Equal("I-5 at Mercer St 320x240", run.ShownCamera(0));
+
+			// Closed, the Chooser and Help hold no message handler.
+			Assert.Equal(0, run.MessageHandlers());
+			run.OpenAndCloseHelp();
+			Assert.Equal(0, run.MessageHandlers());
 			Assert.True(run.Exit());
 		}
 

@@ -32,7 +32,7 @@ namespace MelvoVio.TrafficEdge.UI.Data
         /// carries none. Each Invoke enqueues exactly one entry for ControlInvoke to dequeue, first
         /// in, first out.
         /// </summary>
-        Queue argumentInvokeList = new System.Collections.Queue();
+        Queue argumentInvokeList = System.Collections.Queue.Synchronized(new System.Collections.Queue());
 
         public ControlInvoker(Control control)
         {

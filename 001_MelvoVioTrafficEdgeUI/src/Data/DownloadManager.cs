@@ -269,15 +269,20 @@ namespace MelvoVio.TrafficEdge.UI.Data
             }
 
 			// A zero-byte read marks the end of the stream. The final notification passes 0 as its
-			// argument.
+			// argument, or the error code when the file could not be written.
 			downloadState = (bytesRead > 0) ? DownloadState.Receiving : 
 				DownloadState.Finished;
 			// The file is written before listeners are told Finished, so a listener can load it
 			// through GetFileContents. It must also come before the Abort below, which closes and
-			// clears memoryStream.
+			// clears memoryStream. A request replaced in the meantime writes nothing and stops.
 			if(downloadState.Equals(DownloadState.Finished))
-				this.SaveDataToFile();
-			this.StateChangeNotifier(bytesRead);
+				lock (this.sharedLock)
+				{
+					if (this.req != result.AsyncState)
+						return;
+					this.SaveDataToFile();
+				}
+			this.StateChangeNotifier(downloadState.Equals(DownloadState.Error) ? (object)errorCode : bytesRead);
 
 			lock (this.sharedLock)
 			{
@@ -404,7 +409,12 @@ namespace MelvoVio.TrafficEdge.UI.Data
 					fileStream.Write(buffer, 0, (int)bytesRead);
 				}
 			}
-			catch (Exception) {} // do nothing
+			catch (Exception)
+			{
+				// Listeners are told Error rather than Finished.
+				errorCode = ErrorCode.Exception;
+				downloadState = DownloadState.Error;
+			}
 			finally
 			{
 				if (fileStream != null)
@@ -459,7 +469,10 @@ namespace MelvoVio.TrafficEdge.UI.Data
 					}
 				}
 				catch 
-				{} // do nothing
+				{
+					// A read that fails part way returns nothing rather than part of the file.
+					memoryStream = null;
+				}
 				finally
 				{
 					if (fileStream != null)
@@ -486,10 +499,9 @@ namespace MelvoVio.TrafficEdge.UI.Data
 			// CAN ONLY BE CALLED BY A NON-FINALIZING METHOD
 			if (disposing)
 			{
-                // Only the memory stream is closed here; Abort releases the request, response and
-                // buffer.
-                if (memoryStream != null)
-                    memoryStream.Close();
+                // Abort releases the request, response, buffer and memory stream, and stops the
+                // callbacks of a download still running.
+                this.Abort();
 			}
 		}
 		/// <summary>

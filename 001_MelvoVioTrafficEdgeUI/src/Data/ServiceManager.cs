@@ -122,10 +122,16 @@ namespace MelvoVio.TrafficEdge.UI.Data
         {
             // Shares the callList lock with AbortThreadStart, which sets webService to null, so
             // the proxy cannot be dropped while it is being created or reused here.
+            wconnect.ImageWebService service;
             lock (callList)
             {
                 if (webService != null) // we can't make more than one service call at a time
+                {
+                    // The aborted call is no longer listed, so its end is not reported and does
+                    // not abort this one.
+                    callList.Clear();
                     webService.Abort();
+                }
                 else
                 {
                     // The proxy is created and configured only when none exists. A reused proxy
@@ -135,6 +141,7 @@ namespace MelvoVio.TrafficEdge.UI.Data
                     webService.Url = Config.WebServiceURL;
                     webService.Timeout = Config.WebServiceTimeout;
                 }
+                service = webService;
             }
 
             // creates the service manager object which contains state information                
@@ -149,6 +156,9 @@ namespace MelvoVio.TrafficEdge.UI.Data
                 // The id is listed before the request starts, so a completion that arrives at once
                 // still finds it and is not treated as aborted.
                 callList.Add(state.UniqueId);
+                // The abort thread of an earlier failed call may have dropped the proxy since the
+                // lock above; this call keeps the one it set up.
+                webService = service;
                 // we must call all calls the same way, regardless of whether they require parameters or not!
                 webService.BeginInvoke(state.CallType.ToString(), BuildParameters(callType, additionalParams), new AsyncCallback(CallBack_RefreshSubscriptions), state);
             }
@@ -314,10 +324,12 @@ namespace MelvoVio.TrafficEdge.UI.Data
         /// </summary>
         void SetError(CallType callType)
         {
-            // Call types without a case here, such as RefreshImages, leave lastError holding its
-            // previous value.
+            // Call types without a case here leave lastError holding its previous value.
             switch (callType)
             {
+                case CallType.RefreshImages:
+                    lastError = ErrorCode.CameraLinkRefreshError;
+                    break;
                 case CallType.RefreshSubscriptions:
                     lastError = ErrorCode.RefreshSubscriptionsFailed;
                     break;

@@ -110,6 +110,8 @@ namespace MelvoVio.TrafficEdge.UI.Forms
 
 		protected override void Dispose (bool disposing)
 		{
+			// A closed form no longer takes messages, nor stays referenced by the handler list.
+			ApplicationEx.RemoveMessageHandler(this);
 			base.Dispose (disposing);
 		}
 

@@ -210,6 +210,9 @@ namespace MelvoVio.TrafficEdge.UI.Forms
 
 			Debug.Flush();
 
+			// A closed form no longer takes messages, nor stays referenced by the handler list.
+			ApplicationEx.RemoveMessageHandler(this);
+
 			base.Dispose( disposing );
 		}
 
@@ -315,8 +318,9 @@ namespace MelvoVio.TrafficEdge.UI.Forms
 			treeView.Enabled = oldState;
 
 			treeView.KeyPress += new KeyPressEventHandler(TreeView_KeyPress);
-			// These handlers are added on every rebuild and never removed, so each rebuild adds
-			// one more subscription to the expand and collapse events.
+			// The handlers an earlier rebuild added are taken off first, so each is added once.
+			treeView.AfterExpand -= new TreeViewEventHandler(TreeView_AfterExpand);
+			treeView.AfterCollapse -= new TreeViewEventHandler(TreeView_AfterCollapse);
 			treeView.AfterExpand += new TreeViewEventHandler(TreeView_AfterExpand);
 			treeView.AfterCollapse += new TreeViewEventHandler(TreeView_AfterCollapse);
 

@@ -92,9 +92,13 @@ namespace MelvoVio.TrafficEdge.UI.Types
             isInCallback = false;
 
             // The next tick is armed only after the handler returns, so ticks never overlap.
-            // Calling Pause inside Tick ends the cycle.
-            if (!IsPaused)
-                Resume();
+            // Calling Pause, Stop or Dispose inside Tick, or on another thread while it runs, ends
+            // the cycle: Stop and Dispose drop the timer.
+            lock (sharedLock)
+            {
+                if (!IsPaused && timerAutoRefresh != null)
+                    Resume();
+            }
         }
 
         #region Start and Stop
@@ -163,8 +167,13 @@ namespace MelvoVio.TrafficEdge.UI.Types
         {
             if (disposing)
             {
-                if (timerAutoRefresh != null)
-                    timerAutoRefresh.Dispose();
+                lock (sharedLock)
+                {
+                    if (timerAutoRefresh != null)
+                        timerAutoRefresh.Dispose();
+                    // Cleared, so that a tick still running does not re-arm the disposed timer.
+                    timerAutoRefresh = null;
+                }
             }
         }
 

@@ -357,9 +357,9 @@ namespace MelvoVio.TrafficEdge.UI.Types
 
 				if (this.baseForm != null)
 				{
-					// Disposing this note also disposes the form passed to the constructor, so the
-					// note must not outlive its use of that form.
-					this.baseForm.Dispose();
+					// The form belongs to the caller and stays in use; disposing the panels below
+					// takes them off it.
+					this.baseForm = null;
 				}
 
 				if (this.panelNotice != null)

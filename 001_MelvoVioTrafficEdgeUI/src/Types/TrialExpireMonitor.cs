@@ -68,8 +68,11 @@ namespace MelvoVio.TrafficEdge.UI.Types
 
         void AutoRefresher_Tick(object sender, EventArgs e)
         {
-            // A new manager is created on every tick. The active-subscription XML string becomes
+            // A new manager is created on every tick, and one still pending is aborted first, so
+            // its end does not abort the new one. The active-subscription XML string becomes
             // inputArgs[0], the third service parameter.
+            if (serviceManager != null)
+                serviceManager.Abort();
             serviceManager = new Data.ServiceManager();
             serviceManager.BeginInvoke(Data.CallType.RefreshImages,
                         new Data.ServiceManagerStateChangeEventHandler(Callback_RefreshImages),

@@ -11,6 +11,7 @@ namespace MelvoVio.TrafficEdgeBusiness.UI
 	{
 		private static ArrayList messageFilters = new ArrayList();
 		private static ArrayList messageHandlers = new ArrayList();
+		private static bool exiting;
 
 		private ApplicationEx()
 		{
@@ -33,6 +34,14 @@ namespace MelvoVio.TrafficEdgeBusiness.UI
 			}
 		}
 
+		public static void RemoveMessageHandler(IMessageFilter handler)
+		{
+			lock (messageHandlers)
+			{
+				messageHandlers.Remove(handler);
+			}
+		}
+
 		public static void Run(Form form)
 		{
 			Application.AddMessageFilter(new MessageFilter());
@@ -42,10 +51,15 @@ namespace MelvoVio.TrafficEdgeBusiness.UI
 		public static void DoEvents()
 		{
 			Application.DoEvents();
+			// DoEvents takes the quit message that an Exit while it ran posted, and the message
+			// loop would then wait on with no window; so it is posted again.
+			if (exiting)
+				Application.Exit();
 		}
 
 		public static void Exit()
 		{
+			exiting = true;
 			Application.Exit();
 		}
 
