@@ -67,7 +67,8 @@ namespace TrafficEdge.Tests
 			manager.BeginInvoke(CallType.RefreshSubscriptions, delegate(CallState state, object args) { first.Add(state); });
 			object[] version = Call(manager, CallType.CheckVersionDate);
 			Assert.Equal(new object[] { CallState.Finished, "20080321" }, version);
-			Assert.DoesNotContain(CallState.Error, first.ToArray());
+			Thread.Sleep(500);
+			Assert.Equal(new object[] { CallState.Connecting }, first.ToArray());
 		}
 
 		[Fact]
