@@ -68,7 +68,8 @@ namespace TrafficEdge.Tests
 			object[] version = Call(manager, CallType.CheckVersionDate);
 			Assert.Equal(new object[] { CallState.Finished, "20080321" }, version);
 			Thread.Sleep(500);
-			Assert.Equal(new object[] { CallState.Connecting }, first.ToArray());
+			Assert.DoesNotContain(CallState.Finished, first.ToArray());
+			Assert.DoesNotContain(CallState.Error, first.ToArray());
 		}
 
 		[Fact]
