@@ -181,9 +181,7 @@ namespace TrafficEdge.Tests
 			AvailableImages.Singleton.TrialExpiration = new DateTime(2024, 3, 5);
 			Assert.Equal("Trial period expires on\n" + string.Format("{0:ddd} {0:MMMM} {0:dd}, {0:yyyy}", new DateTime(2024, 3, 5)),
 				TrafficEdgeMessage.GetMessage(MessageCode.RegStatusTrial));
-			Assert.Equal("TrafficEdge server is unavailable. Could not refresh the city list.", TrafficEdgeException.GetErrorString(ErrorCode.TE0004));
-			Assert.Equal(TrafficEdgeException.GetErrorString(ErrorCode.CityListDownloadAborted), TrafficEdgeException.GetErrorString(ErrorCode.TE0005));
-			Assert.Equal(TrafficEdgeException.GetErrorString(ErrorCode.CameraLinkRefreshError), TrafficEdgeException.GetErrorString(ErrorCode.TE0006));
+			Assert.Equal("TrafficEdge server is unavailable. Could not refresh the city list.", TrafficEdgeException.GetErrorString(ErrorCode.CityListDownloadError));
 			Assert.Equal("The device ID could not be read.", new TrafficEdgeException("The device ID could not be read.").Message);
 		}
 

@@ -747,7 +747,7 @@ namespace MelvoVio.TrafficEdge.UI.Forms
 						if (state.Equals(CallState.Aborted))
 						{
 							MessageBox.Show(MelvoVio.TrafficEdgeBusiness.Data.
-								TrafficEdgeException.GetErrorString(ErrorCode.TE0005), 
+								TrafficEdgeException.GetErrorString(ErrorCode.CityListDownloadAborted), 
 								Config.ApplicationName, 
 								MessageBoxButtons.OK, 
 								MessageBoxIcon.Exclamation, 
@@ -756,7 +756,7 @@ namespace MelvoVio.TrafficEdge.UI.Forms
 						else
 						{
 							MessageBox.Show(MelvoVio.TrafficEdgeBusiness.Data.
-								TrafficEdgeException.GetErrorString(ErrorCode.TE0004), 
+								TrafficEdgeException.GetErrorString(ErrorCode.CityListDownloadError), 
 								Config.ApplicationName, 
 								MessageBoxButtons.OK, 
 								MessageBoxIcon.Exclamation, 
@@ -776,7 +776,7 @@ namespace MelvoVio.TrafficEdge.UI.Forms
 						if (state.Equals(CallState.Error))
 						{
 							MessageBox.Show(MelvoVio.TrafficEdgeBusiness.Data.
-								TrafficEdgeException.GetErrorString(ErrorCode.TE0005), 
+								TrafficEdgeException.GetErrorString(ErrorCode.CityListDownloadAborted), 
 								Config.ApplicationName, 
 								MessageBoxButtons.OK, 
 								MessageBoxIcon.Exclamation, 
@@ -886,7 +886,7 @@ namespace MelvoVio.TrafficEdge.UI.Forms
 							popupNote.Hide();
 
 							MessageBox.Show(MelvoVio.TrafficEdgeBusiness.Data.
-								TrafficEdgeException.GetErrorString(ErrorCode.TE0006), 
+								TrafficEdgeException.GetErrorString(ErrorCode.CameraLinkRefreshError), 
 								Config.ApplicationName, 
 								MessageBoxButtons.OK, 
 								MessageBoxIcon.Exclamation, 

@@ -1,8 +1,7 @@
 namespace MelvoVio.TrafficEdgeBusiness.Data
 {
 	/// <summary>
-	/// The errors TrafficEdgeException reports. The TE numbers follow the order of the cases in
-	/// TrafficEdgeException.GetErrorString, starting from UnknownError as TE0000.
+	/// The errors TrafficEdgeException reports.
 	/// </summary>
 	public enum ErrorCode
 	{
@@ -22,9 +21,6 @@ namespace MelvoVio.TrafficEdgeBusiness.Data
 		RefreshSubscriptionsFailed,
 		CheckVersionDateFailed,
 		CheckUserFailed,
-		RegisterUserFailed,
-		TE0004 = CityListDownloadError,
-		TE0005 = CityListDownloadAborted,
-		TE0006 = CameraLinkRefreshError
+		RegisterUserFailed
 	}
 }
