@@ -6,7 +6,7 @@ using System.Xml;
 namespace MelvoVio.TrafficEdgeBusiness.Data
 {
     /// <summary>
-    /// //Configuration settings
+    /// Configuration settings
     /// </summary>
     public class Config : IDisposable
     {
@@ -102,43 +102,34 @@ namespace MelvoVio.TrafficEdgeBusiness.Data
             get
             {
                 DateTime appDate = DateTime.MaxValue;
-                string abt;
                 try
                 {
                     if (Config.Singleton.configList.Contains("appVersion"))
                     {
                         // appVersion date will be in yyyymmdd format
-                        abt = Convert.ToString(Config.Singleton.configList["appVersion"]);
+                        string appVersion = Convert.ToString(Config.Singleton.configList["appVersion"]);
 
                         // A value shorter than eight characters, or a month or day out of range,
                         // throws ArgumentOutOfRangeException; non-digits throw FormatException.
                         // Both end in MaxValue. Characters after the eighth are ignored.
-                        appDate = new DateTime(Convert.ToInt16(abt.Substring(0, 4)), Convert.ToInt16(abt.Substring(4, 2)), Convert.ToInt16(abt.Substring(6, 2)));
+                        appDate = new DateTime(Convert.ToInt16(appVersion.Substring(0, 4)), Convert.ToInt16(appVersion.Substring(4, 2)), Convert.ToInt16(appVersion.Substring(6, 2)));
                     }
                        
                 }
-                catch (OverflowException ofa)
+                catch (OverflowException)
                 {
-                    abt = ofa.Message;
-                    abt.ToString();
                     // do nothing, return maxValue
                 }
-                catch (FormatException fe)
-                {               
-                    abt = fe.Message;
-                    abt.ToString();
+                catch (FormatException)
+                {
                     // do nothing, return maxValue
                 }
-                catch (NullReferenceException nre)
+                catch (NullReferenceException)
                 {
-                    abt = nre.Message;
-                    abt.ToString();
                     // do nothing, return maxValue
                 }
-                catch (ArgumentOutOfRangeException aoor)
+                catch (ArgumentOutOfRangeException)
                 {
-                    abt = aoor.Message;
-                    abt.ToString();
                     // do nothing, return maxValue
                 }
 
@@ -162,10 +153,8 @@ namespace MelvoVio.TrafficEdgeBusiness.Data
                         appVersion = Convert.ToString(Config.Singleton.configList["appVersionNumber"]);
                         return appVersion;
                     }
-                    catch (NullReferenceException nre)
+                    catch (NullReferenceException)
                     {
-                        string abt = nre.Message;
-                        abt.ToString();
                         // do nothing
                         // return an emptystring
                     }
@@ -182,26 +171,24 @@ namespace MelvoVio.TrafficEdgeBusiness.Data
         {
             get
             {
-                string appVersion;
+                string appUpdateUrl;
                 // Empty string when appVersionDownloadURL is absent, so empty means no update
                 // address is configured.
                 if (Config.Singleton.configList.Contains("appVersionDownloadURL"))
                 {
                     try
                     {
-                        appVersion = Convert.ToString(Config.Singleton.configList["appVersionDownloadURL"]);
-                        return appVersion;
+                        appUpdateUrl = Convert.ToString(Config.Singleton.configList["appVersionDownloadURL"]);
+                        return appUpdateUrl;
                     }
-                    catch (NullReferenceException nre)
+                    catch (NullReferenceException)
                     {
-                        string abt = nre.Message;
-                        abt.ToString();
                         // do nothing
                         // return an emptystring
                     }
                 }
-                appVersion = string.Empty;
-                return appVersion;
+                appUpdateUrl = string.Empty;
+                return appUpdateUrl;
             }
         }
 
@@ -222,10 +209,8 @@ namespace MelvoVio.TrafficEdgeBusiness.Data
                         appUrl = Convert.ToString(Config.Singleton.configList["appPurchaseURL"]);
                         return appUrl;
                     }
-                    catch (NullReferenceException nre)
+                    catch (NullReferenceException)
                     {
-                        string abt = nre.Message;
-                        abt.ToString();
                         // do nothing
                         // return the default url
                     }
@@ -249,10 +234,8 @@ namespace MelvoVio.TrafficEdgeBusiness.Data
                         valbevanUrl = Convert.ToString(Config.Singleton.configList["valbevanURL"]);
                         return valbevanUrl;
                     }
-                    catch (NullReferenceException nre)
+                    catch (NullReferenceException)
                     {
-                        string abt = nre.Message;
-                        abt.ToString();
                         // do nothing
                         // return the default url
                     }
@@ -289,7 +272,7 @@ namespace MelvoVio.TrafficEdgeBusiness.Data
         {
             get
             {
-                int refreshIntervalMinutes;
+                int refreshInterval;
 
                 // -1 stands for no interval; it is returned when the key is absent or the stored
                 // value is not a valid int.
@@ -297,33 +280,27 @@ namespace MelvoVio.TrafficEdgeBusiness.Data
                 {
                     try
                     {
-                        refreshIntervalMinutes = Convert.ToInt32(Config.Singleton.configList["currentAutoRefreshInterval"]);
-                        return refreshIntervalMinutes;
+                        refreshInterval = Convert.ToInt32(Config.Singleton.configList["currentAutoRefreshInterval"]);
+                        return refreshInterval;
                     }
-                    catch (InvalidCastException ice)
+                    catch (InvalidCastException)
                     {
-                        string abt = ice.Message;
-                        abt.ToString();
                         // do nothing
                         // return -1
                     }
-                    catch (FormatException fex)
+                    catch (FormatException)
                     {
-                        string abt = fex.Message;
-                        abt.ToString();
                         // do nothing
                         // return -1
                     }
-                    catch (OverflowException ofex)
+                    catch (OverflowException)
                     {
-                        string abt = ofex.Message;
-                        abt.ToString();
                         // do nothing
                         // return -1
                     }
                 }
-                refreshIntervalMinutes = (-1);
-                return refreshIntervalMinutes;
+                refreshInterval = (-1);
+                return refreshInterval;
             }
             set
             {
