@@ -265,10 +265,8 @@ namespace MelvoVio.TrafficEdgeBusiness.Data
                     if (!String.IsNullOrEmpty(timeStamp))
                         this.LastUpdated = DateTime.Parse(timeStamp);
                 }
-                catch (FormatException e)
+                catch (FormatException)
                 {
-                    string s = e.Message;
-                    s.ToString();
                 }
 
                 ImageGroup aImageGroup = new ImageGroup();

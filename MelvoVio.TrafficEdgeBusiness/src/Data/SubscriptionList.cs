@@ -202,21 +202,20 @@ namespace MelvoVio.TrafficEdgeBusiness.Data
 
 		public void LoadState()
 		{
-			XmlTextReader rea;
+			XmlTextReader reader;
 
 			// A missing file is not an error, and every field keeps its current value.
-			bool status = File.Exists(this.SubscriptionListFilePath);
-			if (!status)
+			if (!File.Exists(this.SubscriptionListFilePath))
 			{
 				// Nothing to do...
 				return;
 			}
 
-			rea = new XmlTextReader(this.SubscriptionListFilePath);
-			rea.WhitespaceHandling = WhitespaceHandling.None;
+			reader = new XmlTextReader(this.SubscriptionListFilePath);
+			reader.WhitespaceHandling = WhitespaceHandling.None;
 			// With a null resolver the reader does not fetch external DTDs or entities named in
 			// the file.
-			rea.XmlResolver = null;
+			reader.XmlResolver = null;
 			
 			XmlDocument doc = null;
 			XmlElement rootElement=null;
@@ -224,7 +223,7 @@ namespace MelvoVio.TrafficEdgeBusiness.Data
 			try
 			{
 				doc = new XmlDocument();
-				doc.Load(rea);
+				doc.Load(reader);
 				rootElement = doc.DocumentElement;
 		
 				// Each of the childNodes of the rootElement...
@@ -256,9 +255,9 @@ namespace MelvoVio.TrafficEdgeBusiness.Data
 			{
 				// The reader is closed even when the XML is malformed, and the exception still
 				// reaches the caller.
-				if (rea != null)
+				if (reader != null)
 				{
-					rea.Close();
+					reader.Close();
 				}
 			}
 		}
@@ -272,9 +271,9 @@ namespace MelvoVio.TrafficEdgeBusiness.Data
 			// Unlike LoadState, the root element itself is parsed as the available-subscriptions
 			// node. Its root must therefore carry lastUpdated and lastSelected and hold
 			// subscriptionGroup children directly.
-			XmlTextReader rea = new XmlTextReader(new StringReader(xml));
-			rea.WhitespaceHandling = WhitespaceHandling.None;
-			rea.XmlResolver = null;
+			XmlTextReader reader = new XmlTextReader(new StringReader(xml));
+			reader.WhitespaceHandling = WhitespaceHandling.None;
+			reader.XmlResolver = null;
 			
 			XmlDocument doc = null;
 			XmlElement rootElem = null;
@@ -282,7 +281,7 @@ namespace MelvoVio.TrafficEdgeBusiness.Data
 			try
 			{
 				doc = new XmlDocument();
-				doc.Load(rea); // Load it in a doc
+				doc.Load(reader); // Load it in a doc
 				rootElem = doc.DocumentElement;  // Traffic root element
 				this.parseAvailableSubscriptions(rootElem);
 			}
@@ -290,7 +289,7 @@ namespace MelvoVio.TrafficEdgeBusiness.Data
 			{
 				doc = null;
 				rootElem = null;
-				rea.Close();
+				reader.Close();
 			}
 		}
 
