@@ -45,9 +45,8 @@
                     case MessageCode.RegDescEmail:
                         return "Please enter your e-mail address and select 'Send'. We will send you a link where you can register.";
                     case MessageCode.RegDescRegistered:
-                        // The empty string literal here adds nothing to the text. The leading
-                        // space on the next line keeps the words separated.
-                        return "If you have enjoyed using " + Config.ApplicationName + "" +
+                        // The leading space on the next line keeps the words separated.
+                        return "If you have enjoyed using " + Config.ApplicationName +
                             " please visit: http://www.mobileapps.example/ to download and install other Windows Mobile applications over the air.";
                     case MessageCode.PreviousInstall:
                         return "If you have installed " + Config.ApplicationName + " on a earlier registered version, please select 'Sync My List' to " +
