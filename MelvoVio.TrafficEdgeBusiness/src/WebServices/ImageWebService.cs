@@ -16,7 +16,7 @@ namespace MelvoVio.TrafficEdgeBusiness.WebServices
         /// Backing delegate for ResponseAvailable. It is read once into a local before invoking, so
         /// a concurrent remove cannot null it between the check and the call.
         /// </summary>
-        private System.EventHandler h;
+        private System.EventHandler responseAvailable;
         /// <summary>
         /// Holds only the asyncState from the last BeginInvoke(string, ...) call. The generated
         /// Begin methods call base.BeginInvoke directly and never set it, so for them the event
@@ -30,12 +30,12 @@ namespace MelvoVio.TrafficEdgeBusiness.WebServices
             [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
             add
             {
-                h += value;
+                responseAvailable += value;
             }
             [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
             remove
             {
-                h -= value;
+                responseAvailable -= value;
             }
         }
 
@@ -72,14 +72,13 @@ namespace MelvoVio.TrafficEdgeBusiness.WebServices
             System.Net.WebResponse response = base.GetWebResponse(request);
             // The local copy keeps the delegate fixed even if a handler is removed while this
             // runs.
-            System.EventHandler h2 = this.h;
+            System.EventHandler handler = this.responseAvailable;
             
-            // The object cast forces a plain reference comparison with null.
-            if ((object)(h2) != null)
+            if (handler != null)
             {
                 // EventArgs is passed as null rather than EventArgs.Empty, so handlers must not
                 // dereference it.
-                h2(state, null);
+                handler(state, null);
             }
             return response;
         }
@@ -91,10 +90,10 @@ namespace MelvoVio.TrafficEdgeBusiness.WebServices
         override protected System.Net.WebResponse GetWebResponse(System.Net.WebRequest request, System.IAsyncResult result)
         {
             System.Net.WebResponse response = base.GetWebResponse(request, result);
-            System.EventHandler h2 = this.h;
-            if ((object)(h2) != null)
+            System.EventHandler handler = this.responseAvailable;
+            if (handler != null)
             {
-                h2(state, null);
+                handler(state, null);
             }
             return response;
         }
