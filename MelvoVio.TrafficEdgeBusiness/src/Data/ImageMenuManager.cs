@@ -31,7 +31,7 @@ namespace MelvoVio.TrafficEdgeBusiness.Data
 							subMenuItem.MenuGroup = subGroup;
 							// The submenu is filled before it joins the parent, so the parent
 							// gains a complete branch.
-							BuildMenu((ImageGroup)entry, subMenuItem, viewImageDelegate);
+							BuildMenu(subGroup, subMenuItem, viewImageDelegate);
 							parentItem.MenuItems.Add(subMenuItem);														
 						}
 						else if(entry is ImageInstance)
@@ -42,7 +42,7 @@ namespace MelvoVio.TrafficEdgeBusiness.Data
 
 							// All image items share one handler, which must tell them apart by
 							// sender.
-							menuImageItem.Click += new EventHandler(viewImageDelegate);
+							menuImageItem.Click += viewImageDelegate;
 							parentItem.MenuItems.Add(menuImageItem);
 						}
 					}
