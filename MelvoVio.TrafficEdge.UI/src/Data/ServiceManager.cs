@@ -1,7 +1,6 @@
 using System;
 using MelvoVio.TrafficEdgeBusiness.Data;
-
-using wconnect = MelvoVio.TrafficEdgeBusiness.WebServices;
+using MelvoVio.TrafficEdgeBusiness.WebServices;
 
 using System.Collections;
 using System.Threading;
@@ -90,7 +89,7 @@ namespace MelvoVio.TrafficEdge.UI.Data
         }
 
         // service object
-        private wconnect.ImageWebService webService;
+        private ImageWebService webService;
         // a generic queue system allowing us to kill the one online service object in use
         private ArrayList callList = new System.Collections.ArrayList();
         // random number generator for unique keys
@@ -122,7 +121,7 @@ namespace MelvoVio.TrafficEdge.UI.Data
         {
             // Shares the callList lock with AbortThreadStart, which sets webService to null, so
             // the proxy cannot be dropped while it is being created or reused here.
-            wconnect.ImageWebService service;
+            ImageWebService service;
             lock (callList)
             {
                 if (webService != null) // we can't make more than one service call at a time
@@ -136,7 +135,7 @@ namespace MelvoVio.TrafficEdge.UI.Data
                 {
                     // The proxy is created and configured only when none exists. A reused proxy
                     // keeps its URL, timeout and the single ResponseAvailable subscription.
-                    webService = new wconnect.ImageWebService();
+                    webService = new ImageWebService();
                     webService.ResponseAvailable += new EventHandler(WebService_ResponseAvailable);
                     webService.Url = Config.WebServiceURL;
                     webService.Timeout = Config.WebServiceTimeout;
@@ -160,7 +159,7 @@ namespace MelvoVio.TrafficEdge.UI.Data
                 // lock above; this call keeps the one it set up.
                 webService = service;
                 // we must call all calls the same way, regardless of whether they require parameters or not!
-                webService.BeginInvoke(state.CallType.ToString(), BuildParameters(callType, additionalParams), new AsyncCallback(CallBack_RefreshSubscriptions), state);
+                webService.BeginInvoke(state.CallType.ToString(), BuildParameters(callType, additionalParams), new AsyncCallback(CallBack_EndInvoke), state);
             }
         }
                
@@ -179,7 +178,7 @@ namespace MelvoVio.TrafficEdge.UI.Data
         /// <summary>
         /// Callback will raise events when the call state changes.
         /// </summary>
-        void CallBack_RefreshSubscriptions(IAsyncResult result)
+        void CallBack_EndInvoke(IAsyncResult result)
         {
             // Ignores results that are not complete, with no notification.
             if (!result.IsCompleted) return;
