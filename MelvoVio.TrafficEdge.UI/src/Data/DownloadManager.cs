@@ -52,7 +52,7 @@ namespace MelvoVio.TrafficEdge.UI.Data
 		{
 			// req is set by BeginRequest and cleared only by Abort, so this stays true through
 			// reading until the download finishes, fails or is aborted.
-			get { return (req != null) ? true : false; }
+			get { return req != null; }
 		}
 		/// <summary>
 		/// Length of content downloaded.</summary>
@@ -136,7 +136,7 @@ namespace MelvoVio.TrafficEdge.UI.Data
 			if (!result.IsCompleted)
 			{ return; } 
 
-			string getValue = string.Empty;
+			string contentLengthHeader = string.Empty;
 			try
 			{
 				lock (this.sharedLock)
@@ -148,7 +148,7 @@ namespace MelvoVio.TrafficEdge.UI.Data
 						return;
 
 					this.res = (HttpWebResponse)this.req.EndGetResponse(result);
-					getValue = this.res.Headers["Content-Length"];
+					contentLengthHeader = this.res.Headers["Content-Length"];
 				}
 			}
 			catch (ArgumentException) // thrown if request is not finished?
@@ -187,13 +187,13 @@ namespace MelvoVio.TrafficEdge.UI.Data
 			contentLength = -1;
 			// A missing, empty or non-numeric header leaves contentLength at -1, and the memory
 			// stream then grows as needed.
-			if ((getValue != null) && !getValue.Length.Equals(0))
+			if ((contentLengthHeader != null) && !contentLengthHeader.Length.Equals(0))
 			{
 				try
 				{
 					// The unchecked cast turns values above int.MaxValue negative. These fall back
 					// to a growable stream because only positive lengths preallocate.
-					contentLength = (int)Convert.ToUInt32(getValue);
+					contentLength = (int)Convert.ToUInt32(contentLengthHeader);
 				}
 				catch (FormatException)
 				{} // ignore
@@ -210,7 +210,7 @@ namespace MelvoVio.TrafficEdge.UI.Data
 				// If we can get the content length, it is best to initialize
 				// the memory stream to omit any unnessesary reallocation and copying.
 				this.memoryStream = (contentLength > 0) ? new MemoryStream(contentLength) : new MemoryStream();
-				this.buffer = new Byte[(int)bufferLength];
+				this.buffer = new Byte[bufferLength];
 			}
 			this.BeginRead(result.AsyncState);
 		}
@@ -307,7 +307,7 @@ namespace MelvoVio.TrafficEdge.UI.Data
 				}
 
 				// Write data read to memory stream.
-				this.memoryStream.Write(buffer, 0, (int)bytesRead);
+				this.memoryStream.Write(buffer, 0, bytesRead);
 			}
 
 			// Begin read the next piece asynchronously
@@ -331,7 +331,7 @@ namespace MelvoVio.TrafficEdge.UI.Data
 			}
 			try
 			{
-				stream.BeginRead(readBuffer, 0, (int)bytesReadMax,
+				stream.BeginRead(readBuffer, 0, bytesReadMax,
 					new AsyncCallback(this.CallBack_ResponseStreamBeginRead), request);
 			}
 			catch (ObjectDisposedException)
@@ -404,9 +404,9 @@ namespace MelvoVio.TrafficEdge.UI.Data
 
 				// Rewind, because the write position sits at the end of the downloaded data.
 				memoryStream.Seek(0, System.IO.SeekOrigin.Begin);
-				while ((bytesRead = memoryStream.Read(buffer, (int)0, buffer.Length)) > 0)
+				while ((bytesRead = memoryStream.Read(buffer, 0, buffer.Length)) > 0)
 				{
-					fileStream.Write(buffer, 0, (int)bytesRead);
+					fileStream.Write(buffer, 0, bytesRead);
 				}
 			}
 			catch (Exception)
@@ -455,9 +455,9 @@ namespace MelvoVio.TrafficEdge.UI.Data
 
 						int bytesRead = 1;
 						byte[] buffer = new byte[10240];
-						while ((bytesRead = fileStream.Read(buffer, (int)0, buffer.Length)) > 0)
+						while ((bytesRead = fileStream.Read(buffer, 0, buffer.Length)) > 0)
 						{
-							memoryStream.Write(buffer, 0, (int)bytesRead);
+							memoryStream.Write(buffer, 0, bytesRead);
 						}
 					}
 					else 
