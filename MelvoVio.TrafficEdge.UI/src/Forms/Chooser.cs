@@ -150,17 +150,17 @@ namespace MelvoVio.TrafficEdge.UI.Forms
 			// Each group node's Tag holds the count of its checked children, so the group image
 			// can be set without walking the children. For example, a group of 4 with 3 checked
 			// gives 3 + 1 = 4 after a tick, which switches the group to the full checked image.
-			int childCount = (int)treeView.SelectedNode.Parent.Tag + (treeView.SelectedNode.Checked ? 1 : -1);
-			treeView.SelectedNode.Parent.Tag = childCount;
+			int checkedCount = (int)treeView.SelectedNode.Parent.Tag + (treeView.SelectedNode.Checked ? 1 : -1);
+			treeView.SelectedNode.Parent.Tag = checkedCount;
 
-			if (childCount == treeView.SelectedNode.Parent.Nodes.Count)
+			if (checkedCount == treeView.SelectedNode.Parent.Nodes.Count)
 			{
 				treeView.SelectedNode.Parent.SelectedImageIndex = 
 					treeView.SelectedNode.Parent.ImageIndex = CHECKON;
 			}
 			else
 			{
-				if (childCount > 0)
+				if (checkedCount > 0)
 				{
 					treeView.SelectedNode.Parent.SelectedImageIndex = 
 						treeView.SelectedNode.Parent.ImageIndex = CHECKPART;
@@ -246,7 +246,7 @@ namespace MelvoVio.TrafficEdge.UI.Forms
 
 				bool selected = false;
 
-				int childCount = 0;
+				int checkedCount = 0;
 
 				foreach (string currentSubscription in sg.Subscriptions)
 				{
@@ -258,7 +258,7 @@ namespace MelvoVio.TrafficEdge.UI.Forms
 					{
 						treeNode.Checked = true;
 						treeNode.SelectedImageIndex = treeNode.ImageIndex = CHECKON;
-						childCount++;
+						checkedCount++;
 					}
 					else
 					{
@@ -280,16 +280,16 @@ namespace MelvoVio.TrafficEdge.UI.Forms
 
 				// This count must be set before any click handler runs, since those handlers cast
 				// Tag to int and adjust it by one.
-				treeNodeParent.Tag = childCount;
+				treeNodeParent.Tag = checkedCount;
 
-				if (childCount == treeNodeParent.Nodes.Count)
+				if (checkedCount == treeNodeParent.Nodes.Count)
 				{
 					treeNodeParent.SelectedImageIndex = 
 						treeNodeParent.ImageIndex = CHECKON;
 				}
 				else
 				{
-					if (childCount > 0)
+					if (checkedCount > 0)
 					{
 						treeNodeParent.SelectedImageIndex = 
 							treeNodeParent.ImageIndex = CHECKPART;
@@ -373,17 +373,17 @@ namespace MelvoVio.TrafficEdge.UI.Forms
 					{
 						treeView.SelectedNode.Checked = !treeView.SelectedNode.Checked;
 
-						int childCount = (int)treeView.SelectedNode.Parent.Tag + (treeView.SelectedNode.Checked ? 1 : -1);
-						treeView.SelectedNode.Parent.Tag = childCount;
+						int checkedCount = (int)treeView.SelectedNode.Parent.Tag + (treeView.SelectedNode.Checked ? 1 : -1);
+						treeView.SelectedNode.Parent.Tag = checkedCount;
 
-						if (childCount == treeView.SelectedNode.Parent.Nodes.Count)
+						if (checkedCount == treeView.SelectedNode.Parent.Nodes.Count)
 						{
 							treeView.SelectedNode.Parent.SelectedImageIndex = 
 								treeView.SelectedNode.Parent.ImageIndex = CHECKON;
 						}
 						else
 						{
-							if (childCount > 0)
+							if (checkedCount > 0)
 							{
 								treeView.SelectedNode.Parent.SelectedImageIndex = 
 									treeView.SelectedNode.Parent.ImageIndex = CHECKPART;
@@ -440,8 +440,6 @@ namespace MelvoVio.TrafficEdge.UI.Forms
 
 		private void MenuItemLeft_Click(object sender, EventArgs e)
 		{
-			bool refresh = false;
-
 			// While a call is running, the left item reads "Cancel". Aborting feeds Aborted
 			// through the same callback a finished call would use, so the menu and tree are
 			// restored in one place.
@@ -459,7 +457,6 @@ namespace MelvoVio.TrafficEdge.UI.Forms
 					case CallType.RefreshImages:
 					{
 						this.CallBack_RefreshImageLinks_Safe(new object[] {CallState.Aborted});
-						refresh = true;
 
 						break;
 					}
@@ -675,7 +672,7 @@ namespace MelvoVio.TrafficEdge.UI.Forms
 				is pressed, depending on the selected node
 				and the state of the Done/Menu item.
 			*/
-			if (e.KeyChar == 13 && Menu.MenuItems[0].Enabled && !Menu.MenuItems[0].Text.Equals("Cancel"))
+			if (e.KeyChar == (char)Keys.Enter && Menu.MenuItems[0].Enabled && !Menu.MenuItems[0].Text.Equals("Cancel"))
 			{
 				UpdateLeftMenu(false, true);
 			}
@@ -859,9 +856,9 @@ namespace MelvoVio.TrafficEdge.UI.Forms
 						SubscriptionList.Singleton.ActiveSubscriptions = this.activeSubscriptions;
 
 						// State is saved in the folder that holds the running assembly.
-						ApplicationState config = new ApplicationState(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location));
+						ApplicationState applicationState = new ApplicationState(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location));
 
-						config.SaveState();
+						applicationState.SaveState();
 
 						popupNote.Hide();
 
