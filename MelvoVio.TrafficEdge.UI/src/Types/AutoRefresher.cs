@@ -69,7 +69,7 @@ namespace MelvoVio.TrafficEdge.UI.Types
                     if (timerAutoRefresh != null && !isInCallback && !IsPaused)
                         lock (sharedLock)
                         {
-                            timerAutoRefresh.Change(-1, -1);
+                            timerAutoRefresh.Change(Timeout.Infinite, Timeout.Infinite);
                         }
                 }
                 else
@@ -110,10 +110,10 @@ namespace MelvoVio.TrafficEdge.UI.Types
             Stop();
             lock (sharedLock)
             {
-                // A period of -1 makes the timer single-shot, and Resume re-arms it after each
-                // tick. A dueTime of 0 fires immediately, and -1 never fires.
+                // A period of Timeout.Infinite makes the timer single-shot, and Resume re-arms it
+                // after each tick. A dueTime of 0 fires immediately, and -1 never fires.
                 timerAutoRefresh = new System.Threading.Timer(new TimerCallback(TimerAutoRefresh_TimerCallBack),
-                                                            null, dueTime, -1);
+                                                            null, dueTime, Timeout.Infinite);
             }
         }
 
@@ -130,7 +130,7 @@ namespace MelvoVio.TrafficEdge.UI.Types
             {
                 if (timerAutoRefresh != null)
                 {
-                    timerAutoRefresh.Change(-1, -1);
+                    timerAutoRefresh.Change(Timeout.Infinite, Timeout.Infinite);
                     timerAutoRefresh.Dispose();
                     timerAutoRefresh = null;
                 }
@@ -144,7 +144,7 @@ namespace MelvoVio.TrafficEdge.UI.Types
             lock (sharedLock)
             {
                 if (timerAutoRefresh != null)
-                    timerAutoRefresh.Change(-1, -1);
+                    timerAutoRefresh.Change(Timeout.Infinite, Timeout.Infinite);
             }
         }
 
@@ -156,7 +156,7 @@ namespace MelvoVio.TrafficEdge.UI.Types
                 // After Stop there is no timer, so Start creates one. Start's nested lock on
                 // sharedLock is reentrant on the same thread.
                 if (timerAutoRefresh != null)
-                    timerAutoRefresh.Change(autoRefreshInterval, -1);
+                    timerAutoRefresh.Change(autoRefreshInterval, Timeout.Infinite);
                 else
                     Start();
             }
